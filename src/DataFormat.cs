@@ -1,0 +1,11 @@
+using System;
+
+namespace ExtractETLData
+{
+    // Define enum for output format
+    public enum DataFormat
+    {
+        Console,
+        JSON
+    }
+}
