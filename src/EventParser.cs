@@ -443,12 +443,12 @@ namespace ExtractETLData
         // Helper to convert byte data to a binary string
         private static string ToBinaryString(IReadOnlyList<byte> bytes)
         {
-            // Each byte is written in base 2 without leading zeros, so byte values 5 and 1 give
-            // "1011", and the byte boundaries cannot be read back.
+            // Each byte is written as its eight base 2 digits, so byte values 5 and 1 give
+            // "0000010100000001", and the bytes can be read back.
             var value = "";
             foreach (var data in bytes)
             {
-                value += Convert.ToString(data, 2);
+                value += Convert.ToString(data, 2).PadLeft(8, '0');
             }
 
             return value;
