@@ -105,6 +105,8 @@ namespace ExtractETLData
             using ITraceProcessor trace = TraceProcessor.Create(etlFileName, settings);
             // No provider filter here, so every event in the trace is counted, unlike ParseEvents.
             IPendingResult<IGenericEventDataSource> pendingGenericEvents = trace.UseGenericEvents();
+            // Metadata, like the events, must be asked for before Process runs.
+            Microsoft.Windows.EventTracing.Metadata.ITraceMetadata2 pendingMetaData = trace.UseMetadata2();
             // Process must run before the pending results are read; a lost-events failure is
             // thrown from here.
             trace.Process();
@@ -115,7 +117,7 @@ namespace ExtractETLData
             {
                 // A metadata failure is written into the summary text instead of aborting it, so
                 // the event list is still produced.
-                results += $"{Metadata.ToString(trace.UseMetadata2(), DataFormat.Console)}";
+                results += $"{Metadata.ToString(pendingMetaData, DataFormat.Console)}";
             }
             catch (Exception e)
             {

@@ -150,6 +150,7 @@ namespace Microsoft.Windows.EventTracing
         private readonly TraceFile _trace;
         private readonly TraceProcessorSettings _settings;
         private readonly List<Action> _pending = new();
+        private bool _processed;
 
         public JsonTraceProcessor(TraceFile trace, TraceProcessorSettings settings)
         {
@@ -157,8 +158,18 @@ namespace Microsoft.Windows.EventTracing
             _settings = settings;
         }
 
+        // As in the real library, data sources must be asked for before Process runs.
+        private void ThrowIfProcessed()
+        {
+            if (_processed)
+            {
+                throw new InvalidOperationException("Data sources must be requested before the trace is processed.");
+            }
+        }
+
         private PendingResult<T> Use<T>(Func<T> source)
         {
+            ThrowIfProcessed();
             var result = new PendingResult<T>(source);
             _pending.Add(result.Complete);
             return result;
@@ -170,7 +181,11 @@ namespace Microsoft.Windows.EventTracing
         public IPendingResult<IGenericEventDataSource> UseGenericEvents(Guid[] providerIds)
             => Use<IGenericEventDataSource>(() => new GenericEventDataSource(_trace.Events.Where(e => providerIds.Contains(e.ProviderId)).ToList()));
 
-        public ITraceMetadata2 UseMetadata2() => _trace.Metadata;
+        public ITraceMetadata2 UseMetadata2()
+        {
+            ThrowIfProcessed();
+            return _trace.Metadata;
+        }
 
         public IPendingResult<IProcessDataSource> UseProcesses() => Use<IProcessDataSource>(() => _trace);
 
@@ -183,6 +198,7 @@ namespace Microsoft.Windows.EventTracing
                 throw new TraceLostEventsException(_trace.Metadata.LostEventCount);
             }
             _pending.ForEach(complete => complete());
+            _processed = true;
         }
 
         public void Dispose() { }
