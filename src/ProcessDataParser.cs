@@ -59,6 +59,8 @@ namespace ExtractETLData
         public void ParseETLList(IReadOnlyList<IProcess> Processes)
         {
             Logger.Information($"Processing data for {Processes.Count} processes...");
+            // Cleared first, so a second parse lists each process once.
+            ETLProcessList.Clear();
             foreach (IProcess processItem in Processes)
             {
                 Process p = GetProcess(processItem);

@@ -54,6 +54,8 @@ namespace ExtractETLData
             // Slices are grouped by their owning process, so each process yields exactly one row.
             var cpuSlicesByProcess = CpuTimeSlices.GroupBy(m => m.Process);
             Logger.Information($"Processing QoS Level data for {cpuSlicesByProcess.Count()} processes...");
+            // Cleared first, so a second parse gives each process one row.
+            ETLQoSProcessDataList.Clear();
             foreach (var cpuSlice in cpuSlicesByProcess)
             {
                 IProcess process = cpuSlice.Key;
