@@ -104,8 +104,7 @@ namespace ExtractETLData
             // comes first.
             ETLQoSProcessDataList.Sort((p1, p2)=> 
             { 
-                var qos1 = p2.QoSLevels;
-                return qos1.Total.CompareTo(p1.QoSLevels.Total); 
+                return p2.QoSLevels.Total.CompareTo(p1.QoSLevels.Total); 
             });
 
         }
